@@ -20,7 +20,6 @@ using Torritix.TechHub.Sdk.Common.Utilities.Concurrency;
 using Torritix.TechHub.Sdk.Common.Utilities.Extensions;
 using Torritix.TechHub.Sdk.Common.Utilities.Helpers;
 using Torritix.TechHub.Sdk.Common.Utilities.Tasks;
-using Torritix.TechHub.Sdk.Common.Utilities.Validators;
 using Torritix.TechHub.Sdk.Common.Utilities.BaseClasses;
 using Torritix.TechHub.Common.Diagnostics.PluginInformation;
 using Torritix.TechHub.Sdk.Common.PluginInterfaces.DataManager;
