@@ -48,7 +48,7 @@ namespace Torritix.TechHub.Sdk.Common.PluginInterfaces.DataManager
             return Task.FromResult(new RegisteredObject(name));
         }
 
-        /// <summary>A parameter for the column: null as DBNull, a time as UTC text (so text order is time order), else text.</summary>
+        /// <summary>A parameter for the column, its value as text whatever the DbType: null as DBNull, a time in UTC (so text order is time order).</summary>
         public Task<IDbDataParameter> CreateParameterAsync(string column, object value, DbType type, CancellationToken ct)
         {
             var text = value switch
