@@ -39,7 +39,7 @@ if (items.Count > 0)
 await foreach (var item in plugin.LoadDiagnosticDataAsync(CancellationToken.None))
 {
     var text = item.SerializedBlob is null ? "(no blob)" : Encoding.UTF8.GetString(item.SerializedBlob);
-    Console.WriteLine($"{item.ItemId} {item.Timestamp:o} {text}");
+    Console.WriteLine($"{(item.ItemId.IsAll ? "(all items)" : item.ItemId)} {item.Timestamp:o} {text}");
 }
 
 plugin.OnStopPlugin();

@@ -262,12 +262,8 @@ namespace Torritix.TechHub.DataManager
             _log.Trace("LoadDiagnosticDataAsync: Restoring diagnostic data...");
 
             var dataManager = _dataStore;
-            // Reads only rows whose ItemId equals "CPU0".
-            var dataParam = await _dataStore.CreateParameterAsync("ItemId", "CPU0", DbType.String, cancellationToken);
-            var values = new[]
-            {
-                (dataParam, "=")
-            };
+            // No condition: the rows of every ItemId, the all-items id ("") included, are read.
+            var values = Array.Empty<(IDbDataParameter, string)>();
             var records = await _dataStore.ReadRecordByReferenceAsync(DiagnosticResultsId(), values, null, linkedTokenSource.Token);
             var storedData = records.Tables[0];
             // An empty result ends the sequence without yielding anything.

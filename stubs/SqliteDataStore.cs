@@ -71,7 +71,9 @@ namespace Torritix.TechHub.Sdk.Common.PluginInterfaces.DataManager
         public Task<DataSet> ReadRecordByReferenceAsync(RegisteredObject table,
             (IDbDataParameter Parameter, string Operator)[] conditions, string[] columns, CancellationToken ct)
         {
-            var sql = $"SELECT * FROM \"{table.Name}\" WHERE {string.Join(" AND ", conditions.Select(c => Condition(c.Parameter, c.Operator)))}";
+            // No conditions read every row.
+            var where = conditions.Length == 0 ? "" : $" WHERE {string.Join(" AND ", conditions.Select(c => Condition(c.Parameter, c.Operator)))}";
+            var sql = $"SELECT * FROM \"{table.Name}\"{where}";
             return Task.FromResult(Execute(sql, conditions.Select(c => c.Parameter), command =>
             {
                 using var reader = command.ExecuteReader();

@@ -46,13 +46,13 @@ public sealed class DiagnosticsDataManagerTests : IDisposable
     }
 
     [Fact]
-    public async Task SavedCpu0ItemsLoadBackWithTimestampsAndValues()
+    public async Task SavedItemsOfEveryIdLoadBackWithTimestampsAndValues()
     {
         var plugin = new DiagnosticsDataManager(new Agent());
         await plugin.SaveDiagnosticDatatypeAsync(Guid.NewGuid(), new Arguments(),
             [Item("CPU0", _now, "a"), Item("CPU0", _now.AddSeconds(1), null), Item("GPU0", _now, "b"), Item(null, _now, "c")], default);
 
-        Assert.Equal([("CPU0", _now, "a"), ("CPU0", _now.AddSeconds(1), null)], await LoadAsync(plugin));
+        Assert.Equal([("CPU0", _now, "a"), ("CPU0", _now.AddSeconds(1), null), ("GPU0", _now, "b"), (null, _now, "c")], await LoadAsync(plugin));
         var all = Assert.Single(await RowsAsync("DiagnosticResults", "ItemId", ""));
         Assert.Equal("{\"core\":\"0\"}", all.Field<string>("Arguments"));
     }
@@ -116,7 +116,7 @@ public sealed class DiagnosticsDataManagerTests : IDisposable
 
     private static async Task<List<(string, DateTimeOffset, string)>> LoadAsync(DiagnosticsDataManager plugin) =>
         await plugin.LoadDiagnosticDataAsync(default)
-            .Select(i => (i.ItemId.ToString(), i.Timestamp, i.SerializedBlob is null ? null : Encoding.UTF8.GetString(i.SerializedBlob)))
+            .Select(i => (i.ItemId.IsAll ? null : i.ItemId.ToString(), i.Timestamp, i.SerializedBlob is null ? null : Encoding.UTF8.GetString(i.SerializedBlob)))
             .ToListAsync().AsTask().WaitAsync(Timeout);
 
     private async Task<List<DataRow>> RowsAsync(string table, string column, string value)
