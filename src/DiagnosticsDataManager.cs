@@ -148,8 +148,8 @@ namespace Torritix.TechHub.DataManager
             // Initialization is signalled only when both the base has initialized and the results
             // table reference exists.
             _notificationSupport = new InitializationNotificationSupport(this, _log,
-                new Func<bool>(() => _baseInitialized),
-                new Func<bool>(() => _diagnosticResults != null));
+                () => _baseInitialized,
+                () => _diagnosticResults != null);
             _notificationSupport.InitializationStateNotification += (s, e) =>
                 InitializationStateNotification.SafeInvoke(s, e);
             // Subscribes first, then checks the current state, so an Initialized state reached
@@ -261,7 +261,6 @@ namespace Torritix.TechHub.DataManager
             //Check for existing diagnostic information
             _log.Trace("LoadDiagnosticDataAsync: Restoring diagnostic data...");
 
-            var dataManager = _dataStore;
             // No condition: the rows of every ItemId, the all-items id ("") included, are read.
             var values = Array.Empty<(IDbDataParameter, string)>();
             var records = await _dataStore.ReadRecordByReferenceAsync(DiagnosticResultsId(), values, null, linkedTokenSource.Token);
@@ -276,7 +275,7 @@ namespace Torritix.TechHub.DataManager
                 var item = new DiagnosticsDatatypeItem
                 {
                     ItemId = string.IsNullOrWhiteSpace(row.Field<string>("ItemId")) ? ItemId.All : new ItemId(row.Field<string>("ItemId")),
-                    Timestamp = await dataManager.ParseDateTimeDbFormatAsync(row.Field<string>("Timestamp"), cancellationToken)
+                    Timestamp = await _dataStore.ParseDateTimeDbFormatAsync(row.Field<string>("Timestamp"), cancellationToken)
                 };
                 var value = row.Field<string>("Value");
                 // Value holds Base64 text; an empty string means no blob and loads as null.
